@@ -24,7 +24,7 @@ namespace DeskSetup
         private Label lblStatus;
 
         private static readonly HttpClient httpClient = new HttpClient();
-        private const string AppZipUrl = "https://desk.torsavex.example/ClientApp.zip";
+        private static readonly string AppZipUrl = Environment.GetEnvironmentVariable("DESKSETUP_APP_ZIP_URL") ?? "https://desk.torsavex.example/ClientApp.zip";
 
         // DWM Glass API
         [DllImport("dwmapi.dll")]
