@@ -93,6 +93,16 @@ namespace DeskSetup.Tests
         }
 
         [Fact]
+        public void InstallIntoARelativeFolderUnpacksThere()
+        {
+            string root = NewRoot();
+
+            Install(root, "App", Zip("ClientApp.exe"));
+
+            Assert.True(File.Exists(Path.Combine(root, "App", "ClientApp.exe")));
+        }
+
+        [Fact]
         public void EmptyFolderGivesItsErrorAndRequestsNothing()
         {
             int before = requests;
