@@ -189,8 +189,8 @@ namespace DeskSetup.Tests
                 foreach (var name in names)
                 {
                     using var entry = archive.CreateEntry(name).Open();
-                    if (!name.EndsWith("/"))
-                        entry.Write(Encoding.UTF8.GetBytes(name), 0, name.Length);
+                    var content = name.EndsWith("/") ? new byte[0] : Encoding.UTF8.GetBytes(name);
+                    entry.Write(content, 0, content.Length);
                 }
             }
             return buffer.ToArray();
