@@ -206,7 +206,7 @@ namespace DeskSetup
                             string destinationPath = Path.GetFullPath(Path.Combine(installPath, entry.FullName));
 
                             // Security check: prevent zip slip
-                            if (destinationPath.StartsWith(Path.GetFullPath(installPath), StringComparison.Ordinal))
+                            if (destinationPath.StartsWith(Path.GetFullPath(installPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                             {
                                 if (string.IsNullOrEmpty(entry.Name))
                                 {

@@ -129,9 +129,10 @@ namespace DeskSetup.Tests
         {
             string root = NewRoot(), folder = Path.Combine(root, "App");
 
-            Install(root, folder, Zip("../x.txt", "ClientApp.exe"));
+            Install(root, folder, Zip("../x.txt", "../App2/", "../App2/x.txt", "ClientApp.exe"));
 
             Assert.False(File.Exists(Path.Combine(root, "x.txt")));
+            Assert.False(File.Exists(Path.Combine(root, "App2", "x.txt")));
             Assert.True(File.Exists(Path.Combine(folder, "ClientApp.exe")));
         }
 
