@@ -214,6 +214,7 @@ namespace DeskSetup
                                 }
                                 else
                                 {
+                                    Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
                                     entry.ExtractToFile(destinationPath, overwrite: true);
                                 }
                             }

@@ -83,12 +83,13 @@ namespace DeskSetup.Tests
         {
             string root = NewRoot(), folder = Path.Combine(root, "App");
 
-            var run = Install(root, folder, Zip("ClientApp.exe", "data/", "data/readme.txt"));
+            var run = Install(root, folder, Zip("ClientApp.exe", "data/", "data/readme.txt", "lib/core.dll"));
 
             Assert.Equal(new[] { "Hotovo: Aplikace DeskTorsaVex byla úspěšně nainstalována." }, run.Messages);
             Assert.False(run.LeftOpen);
             Assert.Equal("ClientApp.exe", File.ReadAllText(Path.Combine(folder, "ClientApp.exe")));
             Assert.Equal("data/readme.txt", File.ReadAllText(Path.Combine(folder, "data", "readme.txt")));
+            Assert.Equal("lib/core.dll", File.ReadAllText(Path.Combine(folder, "lib", "core.dll")));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "ClientApp.zip")));
         }
 
