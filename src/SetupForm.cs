@@ -287,6 +287,7 @@ namespace DeskSetup
             catch (Exception ex)
             {
                 lblStatus.Text = "Chyba při vytváření zástupce: " + ex.Message;
+                MessageBox.Show(lblStatus.Text, "Upozornění", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 

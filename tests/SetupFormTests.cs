@@ -85,7 +85,10 @@ namespace DeskSetup.Tests
 
             var run = Install(root, folder, Zip("ClientApp.exe", "data/", "data/readme.txt", "lib/core.dll"));
 
-            Assert.Equal(new[] { "Hotovo: Aplikace DeskTorsaVex byla úspěšně nainstalována." }, run.Messages);
+            // No COM runs under Mono, so each of the two shortcuts gives its warning before the success message.
+            Assert.Equal(new[] { "Upozornění", "Upozornění", "Hotovo" }, run.Messages.Select(m => m.Split(':')[0]));
+            Assert.StartsWith("Upozornění: Chyba při vytváření zástupce: ", run.Messages[0]);
+            Assert.Equal("Hotovo: Aplikace DeskTorsaVex byla úspěšně nainstalována.", run.Messages[2]);
             Assert.False(run.LeftOpen);
             Assert.Equal("ClientApp.exe", File.ReadAllText(Path.Combine(folder, "ClientApp.exe")));
             Assert.Equal("data/readme.txt", File.ReadAllText(Path.Combine(folder, "data", "readme.txt")));
