@@ -199,6 +199,7 @@ namespace DeskSetup
 
                 await System.Threading.Tasks.Task.Run(() =>
                 {
+                    string installRoot = Path.GetFullPath(installPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     using (ZipArchive archive = ZipFile.OpenRead(tempZipPath))
                     {
                         foreach (var entry in archive.Entries)
@@ -206,7 +207,7 @@ namespace DeskSetup
                             string destinationPath = Path.GetFullPath(Path.Combine(installPath, entry.FullName));
 
                             // Security check: prevent zip slip
-                            if (destinationPath.StartsWith(Path.GetFullPath(installPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                            if (destinationPath.StartsWith(installRoot, StringComparison.Ordinal))
                             {
                                 if (string.IsNullOrEmpty(entry.Name))
                                 {
