@@ -297,8 +297,8 @@ namespace DeskSetup
             base.OnHandleCreated(e);
             if (Environment.OSVersion.Version.Major >= 10)
             {
-                int blurAttr = 1;
-                DwmSetWindowAttribute(this.Handle, 20, ref blurAttr, sizeof(int));
+                int darkModeAttr = 1;
+                DwmSetWindowAttribute(this.Handle, 20, ref darkModeAttr, sizeof(int));
                 int backdropAttr = 3;
                 DwmSetWindowAttribute(this.Handle, 38, ref backdropAttr, sizeof(int));
             }
